@@ -1587,7 +1587,7 @@ namespace EQSpectrumAnalyzer
             if (m_bIsPlaying)
             {
                 StartStopPlaying(false);
-                StartStopPlaying(m_bIsPlaying);
+                StartStopPlaying(true);
             }
         }
 
