@@ -184,14 +184,15 @@ namespace EQSpectrumAnalyzer
             if (value < 0)
                 return value = 0;
 
-            // Changing the minimum re-checks the maximum, so the two stay ordered.
-            this.CoerceValue(MaximumFrequencyProperty);
-
             return value;
         }
 
         protected virtual void OnMinimumFrequencyChanged(Int32 oldValue, Int32 newValue)
         {
+            // Re-checks the maximum against the new minimum once it is stored, so the two stay
+            // ordered.
+            this.CoerceValue(MaximumFrequencyProperty);
+
             UpdateBarLayout();
         }  
         
@@ -240,6 +241,7 @@ namespace EQSpectrumAnalyzer
 
         protected virtual void OnBarCountChanged(Int32 oldValue, Int32 newValue)
         {
+            m_nBarCount = newValue;
             UpdateBarLayout();
         }
         
@@ -842,6 +844,7 @@ namespace EQSpectrumAnalyzer
 
         protected virtual void OnIsMirrorStereoChannelChanged(Boolean oldValue, Boolean newValue)
         {
+            m_bIsMirrorStereoChannel = newValue;
             UpdateBarLayout();
         }
 
@@ -1176,8 +1179,8 @@ namespace EQSpectrumAnalyzer
             m_timerAnimation.Interval = new TimeSpan(0, 0, 0, 0, 43);
             m_timerAnimation.Tick += m_timerAnimation_Tick;
 
-            // Captures the dependency property defaults once. The callback reads these fields
-            // instead of the properties.
+            // Captures the dependency property defaults. The change handlers keep these fields
+            // current, and the callback reads them instead of the properties.
             m_bIsMirrorStereoChannel = IsMirrorStereoChannel;
             m_nBarCount = BarCount;
         }
@@ -1211,8 +1214,9 @@ namespace EQSpectrumAnalyzer
 
         /// <summary>
         /// Runs on whatever thread the native library calls back on. It copies exactly 16 Int32
-        /// values from the native buffer before using them. It uses m_nBarCount, which is set only
-        /// in the constructor, so later BarCount changes do not reach this method.
+        /// values from the native buffer before using them. It reads m_nBarCount and
+        /// m_bIsMirrorStereoChannel, which the change handlers keep in step with the properties.
+        /// Bars beyond the 16 values get no data.
         /// </summary>
         private void SpecturmCallback(IntPtr pnData)
         {
@@ -1231,7 +1235,7 @@ namespace EQSpectrumAnalyzer
                 nChangeSpectrumIndexStart = m_nBarCount / 2;
                 nChangeSpectrumIndexEnd = nChangeSpectrumIndexStart - 1;
 
-                while (nChangeSpectrumIndexStart < m_nBarCount)
+                while (nChangeSpectrumIndexStart < m_nBarCount && nChangeSpectrumIndexEnd >= 0 && source < spectrumData.Length)
                 {
                     m_arraydChannelData[nChangeSpectrumIndexStart] = spectrumData[source];
                     m_arraydChannelData[nChangeSpectrumIndexEnd] = spectrumData[source];
@@ -1244,7 +1248,7 @@ namespace EQSpectrumAnalyzer
             else
             {
                 // Without mirroring, bar i takes native value i directly.
-                for (int i = 0; i < m_nBarCount; i++)
+                for (int i = 0; i < m_nBarCount && i < spectrumData.Length; i++)
                     m_arraydChannelData[i] = spectrumData[i];
             }
         }
@@ -1551,7 +1555,7 @@ namespace EQSpectrumAnalyzer
                     m_hAudioFreqDLLHandle = AudioFreqStart(m_fSpecturmCallbackProc);
 
                     // A non-zero handle means the native side started. The timer is started on
-                    // both branches, so the display keeps animating either way.
+                    // both branches; without playback it lets the peaks fall and then stops.
                     if (m_hAudioFreqDLLHandle.ToUInt32() != 0)
                     {
                         m_timerAnimation.Start();
@@ -1561,8 +1565,9 @@ namespace EQSpectrumAnalyzer
                     }
                     else
                     {
-                        // When the native start fails, m_bIsPlaying stays true and the method
-                        // returns false.
+                        // When the native start fails, m_bIsPlaying is cleared so a later call
+                        // can try again, and the method returns false.
+                        m_bIsPlaying = false;
                         m_timerAnimation.Start();
                     }                  
                 }
