@@ -182,7 +182,7 @@ namespace EQSpectrumAnalyzer
         protected virtual Int32 OnCoerceMinimumFrequency(Int32 value)
         {
             if (value < 0)
-                return value = 0;
+                return 0;
 
             return value;
         }
@@ -1221,7 +1221,7 @@ namespace EQSpectrumAnalyzer
         private void SpecturmCallback(IntPtr pnData)
         {
             Int32[] spectrumData = new Int32[16];
-            Marshal.Copy(pnData, spectrumData, 0, 16);
+            Marshal.Copy(pnData, spectrumData, 0, spectrumData.Length);
 
             // Mirror mode fills outward from the centre so both halves show the same bands. With
             // 32 bars, source value 0 goes to indices 16 and 15, value 1 to 17 and 14, and so on
@@ -1327,9 +1327,9 @@ namespace EQSpectrumAnalyzer
                 dPeakVertPosition = dBarVertPosition;
                 // A rising bar pushes its peak up immediately. Only the fall is smoothed.
                 if (m_arraydChannelPeakData[i] < dPeakVertPosition)
-                    m_arraydChannelPeakData[i] = (double)dPeakVertPosition;
+                    m_arraydChannelPeakData[i] = dPeakVertPosition;
                 else
-                    m_arraydChannelPeakData[i] = (double)(dPeakVertPosition + PeakFallDelay * m_arraydChannelPeakData[i]) / (float)(PeakFallDelay + 1);
+                    m_arraydChannelPeakData[i] = (dPeakVertPosition + PeakFallDelay * m_arraydChannelPeakData[i]) / (float)(PeakFallDelay + 1);
 
                 // Each bar starts after a leading gap and the widths and gaps of the bars before
                 // it, plus 1. With spacing 5, width 10 and i = 2, that is 5 + 20 + 10 + 1 = 36.
@@ -1375,11 +1375,11 @@ namespace EQSpectrumAnalyzer
                 // Bar width is the canvas width left after BarCount + 1 gaps, split evenly among
                 // the bars, with a minimum of 1. Width 400, spacing 5 and 32 bars give (400 -
                 // 165)/32 ≈ 7.34.
-                m_dBarWidth = Math.Max((double)
+                m_dBarWidth = Math.Max(
                     (m_canvasEQSpectrum.RenderSize.Width - BarSpacing * (BarCount + 1)) / BarCount, 1.0);
 
                 // Frequency indices per pixel, never less than 1.
-                m_dBandWidth = Math.Max(((double)(m_nMaxFreqIndex - m_nMinFreqIndex) / m_canvasEQSpectrum.RenderSize.Width), 1.0);
+                m_dBandWidth = Math.Max((m_nMaxFreqIndex - m_nMinFreqIndex) / m_canvasEQSpectrum.RenderSize.Width, 1.0);
 
                 int nBarCount;
                 if (m_dBarWidth >= 1.0)
@@ -1397,7 +1397,7 @@ namespace EQSpectrumAnalyzer
                 int nFreqBandWidth = m_nMaxFreqIndex - m_nMinFreqIndex;
                 // Linear-scale bars each cover an equal rounded slice of the index range. A range
                 // of 2047 over 32 bars gives 64 indices per bar.
-                int nFreqBarWidth = (int)Math.Round((double)nFreqBandWidth / (double)nBarCount, 0);
+                int nFreqBarWidth = (int)Math.Round((double)nFreqBandWidth / nBarCount, 0);
 
                 List<int> listTempIndex = new List<int>();
                 List<int> listTempLogScaleIndex = new List<int>();
@@ -1491,14 +1491,12 @@ namespace EQSpectrumAnalyzer
                         shapeReflectionBar.Width = m_dBarWidth;
                         shapeReflectionBar.Height = dBarVertPosition * k_dReflectionSizePercentage;
 
-                        Color topColour = new Color();
-                        topColour = BarColourTop;
+                        Color topColour = BarColourTop;
                         // The reflection keeps the bar colour but scales its alpha by the percent.
                         // Alpha 255 at 50 % becomes 127.
                         topColour.A = (byte)((topColour.A * nReflectionPercent) / 100);
                      
-                        Color bottomColour = new Color();
-                        bottomColour = BarColourBottom;
+                        Color bottomColour = BarColourBottom;
                         bottomColour.A = (byte)((bottomColour.A * nReflectionPercent) / 100);
 
                         shapeReflectionBar.Fill = new LinearGradientBrush(topColour, bottomColour, k_dDBScale);
@@ -1509,8 +1507,7 @@ namespace EQSpectrumAnalyzer
                         shapeReflectionPeak.Width = m_dBarWidth;
                         shapeReflectionPeak.Height = dPeakShapeHeight * k_dReflectionSizePercentage;
 
-                        Color peakColour = new Color();
-                        peakColour = PeakBarColour;
+                        Color peakColour = PeakBarColour;
                         peakColour.A = (byte)((peakColour.A * nReflectionPercent) / 100);
 
                         shapeReflectionPeak.Fill = new SolidColorBrush(peakColour);
