@@ -64,14 +64,14 @@ namespace EQSpectrumAnalyzer
         private int[] m_arraynMaxBarIndex;
         private int[] m_arraynMaxBarLogScaleIndex;
 
-        private double k_dReflectionSizePercentage = 0.5;
+        private double m_dReflectionSizeRatio = 0.5;
 
         private UIntPtr m_hAudioFreqDLLHandle;
 
         private Boolean m_bIsMirrorStereoChannel;
         private int m_nBarCount;
 
-        private PAUDIOFREQCALLBACKPROC m_fSpecturmCallbackProc;
+        private PAUDIOFREQCALLBACKPROC m_fSpectrumCallbackProc;
 
         private bool _ControlEnabled = true;
 
@@ -1128,7 +1128,7 @@ namespace EQSpectrumAnalyzer
         {
             get
             {
-                return (uint)(k_dReflectionSizePercentage * 100);
+                return (uint)(m_dReflectionSizeRatio * 100);
             }
             set
             {
@@ -1140,7 +1140,7 @@ namespace EQSpectrumAnalyzer
                 if (value < 1)
                     value = 1;
 
-                k_dReflectionSizePercentage = value / 100.0;
+                m_dReflectionSizeRatio = value / 100.0;
             }
         }
 
@@ -1148,7 +1148,7 @@ namespace EQSpectrumAnalyzer
         {
             // The template must supply a Canvas named as in the TemplatePart attribute.
             m_canvasEQSpectrum = GetTemplateChild("TemplatePart_EQSpectrumAnalyzerCtrlCanvas") as Canvas;
-            m_canvasEQSpectrum.SizeChanged += m_canvansSpectrum_SizeChanged;
+            m_canvasEQSpectrum.SizeChanged += m_canvasEQSpectrum_SizeChanged;
 
             UpdateBarLayout();
         }
@@ -1161,7 +1161,7 @@ namespace EQSpectrumAnalyzer
             // Detaches from the old canvas before the new template supplies a different one, so
             // the old canvas no longer triggers layout rebuilds.
             if (m_canvasEQSpectrum != null)
-                m_canvasEQSpectrum.SizeChanged -= m_canvansSpectrum_SizeChanged;
+                m_canvasEQSpectrum.SizeChanged -= m_canvasEQSpectrum_SizeChanged;
         }
 
         static EQSpectrumAnalyzerCtrl()
@@ -1207,7 +1207,7 @@ namespace EQSpectrumAnalyzer
             UpdateSpectrum();
         }
 
-        private void m_canvansSpectrum_SizeChanged(object sender, SizeChangedEventArgs EventArg)
+        private void m_canvasEQSpectrum_SizeChanged(object sender, SizeChangedEventArgs EventArg)
         {
             UpdateBarLayout();
         }
@@ -1218,7 +1218,7 @@ namespace EQSpectrumAnalyzer
         /// m_bIsMirrorStereoChannel, which the change handlers keep in step with the properties.
         /// Bars beyond the 16 values get no data.
         /// </summary>
-        private void SpecturmCallback(IntPtr pnData)
+        private void SpectrumCallback(IntPtr pnData)
         {
             Int32[] spectrumData = new Int32[16];
             Marshal.Copy(pnData, spectrumData, 0, spectrumData.Length);
@@ -1283,7 +1283,7 @@ namespace EQSpectrumAnalyzer
             double dReflectionHeight = 0.0;
 
             if (IsShowReflection)
-                dReflectionHeight = dHeight * k_dReflectionSizePercentage;
+                dReflectionHeight = dHeight * m_dReflectionSizeRatio;
             else
                 dReflectionHeight = 0.0;
 
@@ -1345,10 +1345,10 @@ namespace EQSpectrumAnalyzer
                 if (IsShowReflection)
                 {
                     m_listshapeReflectionBar[i].Margin = new Thickness(dBarHoriPosition, dHeight - dReflectionHeight + 3, 0.0, dReflectionHeight - dBarVertPosition * 0.1);
-                    m_listshapeReflectionBar[i].Height = dBarVertPosition * k_dReflectionSizePercentage;
+                    m_listshapeReflectionBar[i].Height = dBarVertPosition * m_dReflectionSizeRatio;
 
-                    m_listshapeReflectionPeak[i].Margin = new Thickness(dBarHoriPosition, dHeight - (dReflectionHeight - m_arraydChannelPeakData[i] * k_dReflectionSizePercentage) + 3, 0.0, 0.0);
-                    m_listshapeReflectionPeak[i].Height = dPeakShapeHeight * k_dReflectionSizePercentage;
+                    m_listshapeReflectionPeak[i].Margin = new Thickness(dBarHoriPosition, dHeight - (dReflectionHeight - m_arraydChannelPeakData[i] * m_dReflectionSizeRatio) + 3, 0.0, 0.0);
+                    m_listshapeReflectionPeak[i].Height = dPeakShapeHeight * m_dReflectionSizeRatio;
                 }
 
                 // A peak above 0.05 counts as still visible and keeps the timer running.
@@ -1452,7 +1452,7 @@ namespace EQSpectrumAnalyzer
                 double dReflectionHeight;
 
                 if (IsShowReflection)
-                    dReflectionHeight = dHeight * k_dReflectionSizePercentage;
+                    dReflectionHeight = dHeight * m_dReflectionSizeRatio;
                 else
                     dReflectionHeight = 0;
 
@@ -1489,7 +1489,7 @@ namespace EQSpectrumAnalyzer
                         Rectangle shapeReflectionBar = new Rectangle();
                         shapeReflectionBar.Margin = new Thickness(dBarHoriPosition, dHeight - dReflectionHeight + 3, 0.0, 0.0);
                         shapeReflectionBar.Width = m_dBarWidth;
-                        shapeReflectionBar.Height = dBarVertPosition * k_dReflectionSizePercentage;
+                        shapeReflectionBar.Height = dBarVertPosition * m_dReflectionSizeRatio;
 
                         Color topColour = BarColourTop;
                         // The reflection keeps the bar colour but scales its alpha by the percent.
@@ -1503,9 +1503,9 @@ namespace EQSpectrumAnalyzer
                         m_listshapeReflectionBar.Add(shapeReflectionBar);
 
                         Rectangle shapeReflectionPeak = new Rectangle();
-                        shapeReflectionPeak.Margin = new Thickness(dBarHoriPosition, dHeight - dReflectionHeight + 3 + dBarVertPosition * k_dReflectionSizePercentage, 0.0, 0.0);
+                        shapeReflectionPeak.Margin = new Thickness(dBarHoriPosition, dHeight - dReflectionHeight + 3 + dBarVertPosition * m_dReflectionSizeRatio, 0.0, 0.0);
                         shapeReflectionPeak.Width = m_dBarWidth;
-                        shapeReflectionPeak.Height = dPeakShapeHeight * k_dReflectionSizePercentage;
+                        shapeReflectionPeak.Height = dPeakShapeHeight * m_dReflectionSizeRatio;
 
                         Color peakColour = PeakBarColour;
                         peakColour.A = (byte)((peakColour.A * nReflectionPercent) / 100);
@@ -1548,8 +1548,8 @@ namespace EQSpectrumAnalyzer
                 {
                     // The delegate is kept in a field so the garbage collector cannot reclaim it
                     // while native code still holds the function pointer.
-                    m_fSpecturmCallbackProc = SpecturmCallback;
-                    m_hAudioFreqDLLHandle = AudioFreqStart(m_fSpecturmCallbackProc);
+                    m_fSpectrumCallbackProc = SpectrumCallback;
+                    m_hAudioFreqDLLHandle = AudioFreqStart(m_fSpectrumCallbackProc);
 
                     // A non-zero handle means the native side started. The timer is started on
                     // both branches; without playback it lets the peaks fall and then stops.
