@@ -84,7 +84,7 @@ namespace Malcolm
         {
         }
         #endregion
-        #region fileds
+        #region fields
         /// <summary>
         /// Foreground used for the buttons of enabled effects.
         /// </summary>
@@ -133,9 +133,9 @@ namespace Malcolm
             MiniMicPage = new MiniviewMicSettingPage(aCtrl);
             // The order here is the lookup order for SelectFeaturePage.
             miniviewPageList = new System.Windows.Controls.Page[3];
-            miniviewPageList[0] = MiniTHXPage;
-            miniviewPageList[1] = MiniMicPage;
-            miniviewPageList[2] = MiniProfilePage;
+            miniviewPageList[(int)MiniviewFeaturesId.THX] = MiniTHXPage;
+            miniviewPageList[(int)MiniviewFeaturesId.MicSetting] = MiniMicPage;
+            miniviewPageList[(int)MiniviewFeaturesId.Profile] = MiniProfilePage;
         }
 
         /// <summary>
@@ -292,7 +292,7 @@ namespace Malcolm
         }
 
         /// <summary>
-        /// GetTHXFeatureStatus must come before InitializeTHXFeatrueControls, because boolEnable
+        /// GetTHXFeatureStatus must come before InitializeTHXFeatureControls, because boolEnable
         /// decides whether ShowFeature and ShowEQOnTimer do anything.
         /// </summary>
         private void MiniviewSelection_Loaded(object sender, RoutedEventArgs e)
@@ -300,7 +300,7 @@ namespace Malcolm
             InitializeMasterOnOff();
             UpdateMasterOnOff();
             GetTHXFeatureStatus();
-            InitializeTHXFeatrueControls();
+            InitializeTHXFeatureControls();
         }
 
         private void DefaultToSelect()
@@ -322,10 +322,8 @@ namespace Malcolm
         private void GetTHXFeatureStatus()
         {
 
-            bool boolResult = false;
             // Check if the feature is supported
-            boolResult = MalcolmUtil.ValidateFeature(MalcolmControlID.THXSurroundEnable);
-            if (!boolResult)
+            if (!MalcolmUtil.ValidateFeature(MalcolmControlID.THXSurroundEnable))
             {
                 RowApSurround.Height = new GridLength(0);
                 THXMiniApSurround.ItemIsEnabled = false;
@@ -333,12 +331,11 @@ namespace Malcolm
             else
             {
                 MiniviewTHXPage.SetSurroundEnabledProperty(MiniTHXPage, MalcolmUtil.UpdateFeatureValue(MalcolmControlID.THXSurroundEnable, THXMiniApSurround));
-                THXMiniApSurround.IsChecked = Convert.ToBoolean(MiniviewTHXPage.GetSurroundEnabledProperty(MiniTHXPage));
+                THXMiniApSurround.IsChecked = MiniviewTHXPage.GetSurroundEnabledProperty(MiniTHXPage);
                 boolEnable = true;
             }
 
-            boolResult = MalcolmUtil.ValidateFeature(MalcolmControlID.THXCrystalEnable);
-            if (!boolResult)
+            if (!MalcolmUtil.ValidateFeature(MalcolmControlID.THXCrystalEnable))
             {
                 RowApCrystalizer.Height = new GridLength(0);
                 THXMiniApCrystalizer.ItemIsEnabled = false;
@@ -347,11 +344,10 @@ namespace Malcolm
             {
 
                 MiniviewTHXPage.SetCrystalizerEnabledProperty(MiniTHXPage, MalcolmUtil.UpdateFeatureValue(MalcolmControlID.THXCrystalEnable, THXMiniApCrystalizer));
-                THXMiniApCrystalizer.IsChecked = Convert.ToBoolean(MiniviewTHXPage.GetCrystalizerEnabledProperty(MiniTHXPage));
+                THXMiniApCrystalizer.IsChecked = MiniviewTHXPage.GetCrystalizerEnabledProperty(MiniTHXPage);
                 boolEnable = true;
             }
-            boolResult = MalcolmUtil.ValidateFeature(MalcolmControlID.THXBassEnable);
-            if (!boolResult)
+            if (!MalcolmUtil.ValidateFeature(MalcolmControlID.THXBassEnable))
             {
                 RowApSpeaker.Height = new GridLength(0);
                 THXMiniApSpeaker.ItemIsEnabled = false;
@@ -360,12 +356,11 @@ namespace Malcolm
             {
 
                 MiniviewTHXPage.SetBassEnabledProperty(MiniTHXPage, MalcolmUtil.UpdateFeatureValue(MalcolmControlID.THXBassEnable, THXMiniApSpeaker));
-                THXMiniApSpeaker.IsChecked = Convert.ToBoolean(MiniviewTHXPage.GetBassEnabledProperty(MiniTHXPage));
+                THXMiniApSpeaker.IsChecked = MiniviewTHXPage.GetBassEnabledProperty(MiniTHXPage);
                 boolEnable = true;
             }
 
-            boolResult = MalcolmUtil.ValidateFeature(MalcolmControlID.THXDlgPlusEnable);
-            if (!boolResult)
+            if (!MalcolmUtil.ValidateFeature(MalcolmControlID.THXDlgPlusEnable))
             {
                 RowApDialogPlus.Height = new GridLength(0);
                 THXMiniApDialogPlus.ItemIsEnabled = false;
@@ -374,11 +369,10 @@ namespace Malcolm
             {
 
                 MiniviewTHXPage.SetDialogPlusEnabledProperty(MiniTHXPage, MalcolmUtil.UpdateFeatureValue(MalcolmControlID.THXDlgPlusEnable, THXMiniApDialogPlus));
-                THXMiniApDialogPlus.IsChecked = Convert.ToBoolean(MiniviewTHXPage.GetDialogPlusEnabledProperty(MiniTHXPage));
+                THXMiniApDialogPlus.IsChecked = MiniviewTHXPage.GetDialogPlusEnabledProperty(MiniTHXPage);
                 boolEnable = true;
             }
-            boolResult = MalcolmUtil.ValidateFeature(MalcolmControlID.THXSmrtVolEnable);
-            if (!boolResult)
+            if (!MalcolmUtil.ValidateFeature(MalcolmControlID.THXSmrtVolEnable))
             {
                 RowApSmartVol.Height = new GridLength(0);
                 THXMiniApSmartVol.ItemIsEnabled = false;
@@ -387,7 +381,7 @@ namespace Malcolm
             {
 
                 MiniviewTHXPage.SetSmartVolEnabledProperty(MiniTHXPage, MalcolmUtil.UpdateFeatureValue(MalcolmControlID.THXSmrtVolEnable, THXMiniApSmartVol));
-                THXMiniApSmartVol.IsChecked = Convert.ToBoolean(MiniviewTHXPage.GetSmartVolEnabledProperty(MiniTHXPage));
+                THXMiniApSmartVol.IsChecked = MiniviewTHXPage.GetSmartVolEnabledProperty(MiniTHXPage);
                 boolEnable = true;
             }
             // In internal test runs the spectrum control is left alone and EventUpdateTHX is not
@@ -457,7 +451,7 @@ namespace Malcolm
         {
 
             //Defect 5731 Update THXOnOff Status throughout the system
-            bool boolResult = malCtrl.SetParamBool(MalcolmControlID.THXMasterOnOff, true);
+            malCtrl.SetParamBool(MalcolmControlID.THXMasterOnOff, true);
 
 
         }
@@ -466,7 +460,7 @@ namespace Malcolm
         {
 
             //Defect 5731 Update THXOnOff Status throughout the system
-            bool boolResult = malCtrl.SetParamBool(MalcolmControlID.THXMasterOnOff, false);
+            malCtrl.SetParamBool(MalcolmControlID.THXMasterOnOff, false);
 
 
         }
@@ -513,7 +507,7 @@ namespace Malcolm
             if (currentId != id)
             {
                 currentId = id;
-                MiniFeatureFrame.Navigate(miniviewPageList[(int)(id)]);
+                MiniFeatureFrame.Navigate(miniviewPageList[(int)id]);
             }
 
             changePage = (Storyboard)this.FindResource("SelectionToPageApollo");
@@ -522,26 +516,26 @@ namespace Malcolm
 
         /// <summary>
         /// Recolours only the button for the effect currently set on the THX page, using that
-        /// effect's enabled flag. The enum is compared as an integer.
+        /// effect's enabled flag.
         /// </summary>
         private void ChangedOneButtonColor()
         {
-            switch (Convert.ToInt16(MiniviewTHXPage.GetTHXTypeProperty(MiniTHXPage)))
+            switch (MiniviewTHXPage.GetTHXTypeProperty(MiniTHXPage))
             {
-                case (int)MiniviewTHXSetting.Surround:
-                    ChangedSurroundColor(Convert.ToBoolean(MiniviewTHXPage.GetSurroundEnabledProperty(MiniTHXPage)));
+                case MiniviewTHXSetting.Surround:
+                    ChangedSurroundColor(MiniviewTHXPage.GetSurroundEnabledProperty(MiniTHXPage));
                     break;
-                case (int)MiniviewTHXSetting.Crystalizer:
-                    ChangedCrystalizerColor(Convert.ToBoolean(MiniviewTHXPage.GetCrystalizerEnabledProperty(MiniTHXPage)));
+                case MiniviewTHXSetting.Crystalizer:
+                    ChangedCrystalizerColor(MiniviewTHXPage.GetCrystalizerEnabledProperty(MiniTHXPage));
                     break;
-                case (int)MiniviewTHXSetting.Bass:
-                    ChangedSpeakerColor(Convert.ToBoolean(MiniviewTHXPage.GetBassEnabledProperty(MiniTHXPage)));
+                case MiniviewTHXSetting.Bass:
+                    ChangedSpeakerColor(MiniviewTHXPage.GetBassEnabledProperty(MiniTHXPage));
                     break;
-                case (int)MiniviewTHXSetting.SmartVolume:
-                    ChangedSmartVolColor(Convert.ToBoolean(MiniviewTHXPage.GetSmartVolEnabledProperty(MiniTHXPage)));
+                case MiniviewTHXSetting.SmartVolume:
+                    ChangedSmartVolColor(MiniviewTHXPage.GetSmartVolEnabledProperty(MiniTHXPage));
                     break;
-                case (int)MiniviewTHXSetting.DialogPlus:
-                    ChangedDialogPlusColor(Convert.ToBoolean(MiniviewTHXPage.GetDialogPlusEnabledProperty(MiniTHXPage)));
+                case MiniviewTHXSetting.DialogPlus:
+                    ChangedDialogPlusColor(MiniviewTHXPage.GetDialogPlusEnabledProperty(MiniTHXPage));
                     break;
             }
         }
@@ -701,7 +695,7 @@ namespace Malcolm
         /// The item modes must be assigned before the saved mode is shown. The timer is armed last,
         /// so the remembered effect shows first and the animation returns after four seconds.
         /// </summary>
-        private void InitializeTHXFeatrueControls()
+        private void InitializeTHXFeatureControls()
         {
             DisableTHXEffectButtonList();
             THXMiniApCrystalizer.Mode = THXEffectControl.THXEffectMode.THXEffectCrystalizer;
@@ -721,7 +715,7 @@ namespace Malcolm
         /// </summary>
         private void SetCurrentFeatureItemFocus(bool focus)
         {
-            THXEffectControl.THXEffectMode mode = THXEffectControl.THXEffectMode.THXEffectInactive;
+            THXEffectControl.THXEffectMode mode;
             if (CurrentMode != THXEffectControl.THXEffectMode.THXEffectInactive)
                 mode = CurrentMode;
             else
@@ -901,19 +895,19 @@ namespace Malcolm
         private THXEffectControl.THXEffectMode GetSelectedMode()
         {
             THXEffectControl.THXEffectMode mode = THXEffectControl.THXEffectMode.THXEffectSurround;
-            string Index = MalcolmUtil.GetCurrentUserRegistryKey("", RegKeyItemIndex, "");
-            if (Index != "")
+            string storedIndex = MalcolmUtil.GetCurrentUserRegistryKey("", RegKeyItemIndex, "");
+            if (storedIndex != "")
             {
                 // A stored value that is not a whole number makes this conversion throw, and
                 // nothing here catches it.
-                int IndexTmp = Convert.ToInt32(Index);
-                if (IndexTmp > 5 || IndexTmp < 1)
+                int index = Convert.ToInt32(storedIndex);
+                if (index > (int)THXEffectControl.THXEffectMode.THXEffectDialogPlus || index < (int)THXEffectControl.THXEffectMode.THXEffectSurround)
                 {
                     mode = THXEffectControl.THXEffectMode.THXEffectSurround;
                 }
                 else
                 {
-                    mode = (THXEffectControl.THXEffectMode)IndexTmp;
+                    mode = (THXEffectControl.THXEffectMode)index;
                 }
             }
             else
